@@ -545,10 +545,9 @@ namespace Docker.InstallerCli
                 // Unmounted after both distros are unregistered, using the custom distro folder as
                 // the base for the relative disk path.
                 TryToUnmountDataDisk(settings.CustomWslDistroDir);
-                // This is async void, so it is not awaited. Uninstall continues, and the process
-                // can exit before every distro config is rewritten. Its exceptions are not caught
-                // here.
-                UnregisterDesktopCredstoreForAllDistros();
+                // Awaited, so every distro config is rewritten before uninstall goes on and the
+                // process exits.
+                UnregisterDesktopCredstoreForAllDistros().GetAwaiter().GetResult();
             }
 
             // Every credential the credential manager lists is erased, not only ones this tool
@@ -796,7 +795,7 @@ namespace Docker.InstallerCli
         }
 
         // Removes the deprecated "credsStore":"desktop.exe" entry from the CLI config of each distro
-        private async void UnregisterDesktopCredstoreForAllDistros()
+        private async Task UnregisterDesktopCredstoreForAllDistros()
         {
             // ConfigureAwait(false) keeps the continuation off the STA thread's context.
             var distros = await _distroInfoProvider.GetAllWslDistrosAsync()

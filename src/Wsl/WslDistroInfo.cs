@@ -1,7 +1,9 @@
 using Docker.Core;
 using Docker.Core.Logging;
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 
 namespace Docker.InstallerCli.Wsl
 {
@@ -34,5 +36,63 @@ namespace Docker.InstallerCli.Wsl
         /// from a default-valued struct.
         /// </summary>
         public static WslDistro? Default(this IEnumerable<WslDistro> source) => source.Where(d => d.IsDefault).Select(d => (WslDistro?)d).FirstOrDefault();
+    }
+}
+
+namespace Docker.InstallerCli.Wsl
+{
+    public interface IWslDistroInfoProvider
+    {
+        Task<IEnumerable<WslDistro>> GetAllWslDistrosAsync();
+    }
+
+    public class WslDistroInfoProvider : IWslDistroInfoProvider
+    {
+        private readonly IWslCommand _wslCommand;
+
+        private readonly IWindowsOsInfo _windowsOsInfo;
+
+        private readonly ILogger _logger = new Logger("WslDistroInfoProvider");
+
+        public WslDistroInfoProvider(IWslCommand wslCommand, IWindowsOsInfo windowsOsInfo)
+        {
+            _wslCommand = wslCommand;
+            _windowsOsInfo = windowsOsInfo;
+        }
+
+        /// <summary>
+        /// Parses the NAME, STATE and VERSION table of "wsl -l -v", where "*" marks the default
+        /// distro. Gives no distros where WSL2 can't run, or wsl.exe is absent or fails.
+        /// </summary>
+        public async Task<IEnumerable<WslDistro>> GetAllWslDistrosAsync()
+        {
+            if (!_windowsOsInfo.CanRunWSL2 || !_wslCommand.ExeAvailable)
+            {
+                return Enumerable.Empty<WslDistro>();
+            }
+
+            try
+            {
+                var result = await _wslCommand.RunShortLivedAsync("-l -v").ConfigureAwait(false);
+                result.LogAndThrowIfUnexpectedExitCode("Listing WSL distros: ", _logger);
+                return result.Stdout.Split('\n')
+                    .Skip(1)
+                    .Select(line => line.Trim().Split((char[])null, StringSplitOptions.RemoveEmptyEntries))
+                    .Where(columns => columns.Length > 0)
+                    .Select(columns => new WslDistro
+                    {
+                        IsDefault = columns[0] == "*",
+                        Name = columns[columns.Length - 3],
+                        State = columns[columns.Length - 2],
+                        WslVersion = int.Parse(columns[columns.Length - 1])
+                    })
+                    .ToList();
+            }
+            catch (Exception e)
+            {
+                _logger.Warning("Cannot list WSL distros: " + e.Message);
+                return Enumerable.Empty<WslDistro>();
+            }
+        }
     }
 }

@@ -1,0 +1,9 @@
+namespace Docker.Core.DNS
+{
+    public interface IDnsUpdater
+    {
+        void UpdateHosts();
+
+        void RevertHosts();
+    }
+}

@@ -1,0 +1,6 @@
+namespace Docker.Core.Features
+{
+    public interface IFeatures
+    {
+    }
+}

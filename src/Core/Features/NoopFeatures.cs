@@ -1,0 +1,9 @@
+namespace Docker.Core.Features
+{
+    /// <summary>
+    /// Feature flags with none enabled.
+    /// </summary>
+    public class NoopFeatures : IFeatures
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Docker.Core.HyperV
+{
+    public interface IHyperVGuids
+    {
+        void Remove();
+    }
+}

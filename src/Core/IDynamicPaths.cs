@@ -1,0 +1,7 @@
+namespace Docker.Core
+{
+    public interface IDynamicPaths
+    {
+        string GetWindowsDaemon();
+    }
+}

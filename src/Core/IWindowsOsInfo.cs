@@ -1,0 +1,9 @@
+namespace Docker.Core
+{
+    public interface IWindowsOsInfo
+    {
+        bool IsHome { get; }
+
+        bool CanRunWSL2 { get; }
+    }
+}

@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace Docker.InstallerCli.Credentials
+{
+    public interface ICredentialManager
+    {
+        Dictionary<string, string> List();
+
+        void Erase(string server);
+    }
+}
