@@ -37,10 +37,7 @@ namespace Docker.InstallerCli.Wsl
         /// </summary>
         public static WslDistro? Default(this IEnumerable<WslDistro> source) => source.Where(d => d.IsDefault).Select(d => (WslDistro?)d).FirstOrDefault();
     }
-}
 
-namespace Docker.InstallerCli.Wsl
-{
     public interface IWslDistroInfoProvider
     {
         Task<IEnumerable<WslDistro>> GetAllWslDistrosAsync();
