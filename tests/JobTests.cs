@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -42,7 +43,7 @@ namespace Docker.Installer.Tests
                 Roaming + "/settings.json", "Users/user/.docker/daemon.json", "ProgramData/Docker/config/daemon.json",
                 Roaming + "/last-start-linux-daemon.json", Roaming + "/last-start-windows-daemon.json", PluginsFolder
             };
-            Assert.Equal(expected.Select(p => sandbox[p]), sandbox.Output.Split(new[] { '\n' }, System.StringSplitOptions.RemoveEmptyEntries));
+            Assert.Equal(expected.Select(p => sandbox[p]), sandbox.Output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries));
         }
 
         [Fact]
@@ -96,7 +97,7 @@ namespace Docker.Installer.Tests
             bool admin = user == null;
             Assert.NotEqual(admin, File.Exists(sandbox[Vm]));
             Assert.NotEqual(admin, Directory.Exists(Path.GetDirectoryName(sandbox[VmDisk])));
-            Assert.Equal(new[] { "Ubuntu", "docker-desktop-data" }, Directory.GetDirectories(sandbox["wsl"]).Select(Path.GetFileName).OrderBy(n => n, System.StringComparer.Ordinal));
+            Assert.Equal(new[] { "Ubuntu", "docker-desktop-data" }, Directory.GetDirectories(sandbox["wsl"]).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
             Assert.Equal(admin ? 0 : 1, Directory.GetFiles(sandbox[PluginsFolder]).Length);
             Assert.NotEqual(admin, Directory.Exists(sandbox[UserPluginsFolder]));
         }
@@ -166,7 +167,7 @@ namespace Docker.Installer.Tests
             Assert.False(Directory.Exists(sandbox["ProgramData/Docker"]));
             Assert.Equal(new[] { "{other}" }, Directory.GetDirectories(sandbox[HyperVServices]).Select(Path.GetFileName));
             Assert.Equal(new[] { "install-cli-log-admin.txt", "install-log-admin.txt", "registry.json" },
-                Directory.GetFileSystemEntries(sandbox[CommonApplicationData]).Select(Path.GetFileName).OrderBy(n => n, System.StringComparer.Ordinal));
+                Directory.GetFileSystemEntries(sandbox[CommonApplicationData]).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
             Assert.Equal("127.0.0.1 localhost\n10.1.1.1 other.host\n", File.ReadAllText(sandbox[Hosts]));
         }
 
@@ -222,7 +223,7 @@ namespace Docker.Installer.Tests
         private static void AssertUserPartUninstalled(Sandbox sandbox)
         {
             Assert.Equal(new[] { "Alpine", "Bare", "Debian", "Legacy", "Ubuntu" },
-                Directory.GetDirectories(sandbox["wsl"]).Select(Path.GetFileName).OrderBy(n => n, System.StringComparer.Ordinal));
+                Directory.GetDirectories(sandbox["wsl"]).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
             Assert.Equal(string.Empty, File.ReadAllText(sandbox["wsl/.mounted"]));
             Assert.False(Directory.Exists(sandbox[WslDataRoot]));
             Assert.Equal("{\"auths\":{}}", Regex.Replace(File.ReadAllText(sandbox["wsl/Ubuntu/home/.docker/config.json"]), @"\s", string.Empty));

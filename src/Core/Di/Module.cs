@@ -14,11 +14,7 @@ namespace Docker.Core.Di
         {
             get
             {
-                if (_bindings.Count == 0)
-                {
-                    Configure();
-                }
-
+                Configure();
                 return _bindings;
             }
         }
