@@ -82,6 +82,9 @@ namespace Docker.Installer.Tests
             Assert.Equal("héllo", result.Stdout);
             Assert.Contains("missing", result.Stderr);
             Assert.Equal(1, result.ExitCode);
+            var timedOut = await command.RunShortLivedAsync("-d Ubuntu sleep 30", null, TimeSpan.FromMilliseconds(300));
+            Assert.NotEqual(0, timedOut.ExitCode);
+            Assert.Null(timedOut.Stdout);
         }
 
         [Fact]

@@ -74,7 +74,7 @@ namespace Docker.InstallerCli.Wsl
                 StandardOutputEncoding = Encoding.UTF8
             };
 
-            var p = new Process
+            using var p = new Process
             {
                 StartInfo = startInfo,
                 EnableRaisingEvents = true
@@ -152,6 +152,8 @@ namespace Docker.InstallerCli.Wsl
                     {
                         // probably killed from elsewhere, ignore
                     }
+                    // Kill only starts the termination; ExitCode throws until the process has exited.
+                    p.WaitForExit();
                     // no need to wait for outTask / errTask because we don't collect any output if the command didn't exit
                     return new WslShortLivedCommandResult { ExitCode = p.ExitCode };
                 }
