@@ -825,7 +825,7 @@ namespace Docker.InstallerCli
             }
             try
             {
-                var config = Newtonsoft.Json.Linq.JObject.Parse(result.Stdout);
+                var config = JObject.Parse(result.Stdout);
                 // Only the exact value "desktop.exe" is removed; any other credential store is
                 // left as it is.
                 if (config.TryGetValue("credsStore", out var credsStore) && credsStore.Value<string>() == "desktop.exe")
@@ -836,7 +836,7 @@ namespace Docker.InstallerCli
                     // quoting.
                     byte[] content = System.Text.Encoding.UTF8.GetBytes(config.ToString());
                     (await _wslCommand.RunShortLivedAsync($"-d {distro} cat - > ~/.docker/config.json", new MemoryStream(content)))
-                        .LogAndThrowIfUnexpectedExitCode($"Rewriting CLI config file", _logger);
+                        .LogAndThrowIfUnexpectedExitCode("Rewriting CLI config file", _logger);
                 }
             }
             catch (Exception e)
