@@ -68,8 +68,7 @@ namespace Docker.InstallerCli
             _windowsOsInfo = windowsOsInfo;
             _wslCommand = new WslCommand();
             _distroInfoProvider = new WslDistroInfoProvider(_wslCommand, _windowsOsInfo);
-            var cmd = new Cmd();
-            _credentialManager = new CredentialManager(cmd);
+            _credentialManager = new CredentialManager(new Cmd());
         }
 
         [STAThread]
@@ -304,10 +303,9 @@ namespace Docker.InstallerCli
             _logger.Info("Removing Windows daemon service");
             try
             {
-                var cmd = new Cmd();
                 // Unregisters the service named "docker" through the Windows daemon binary.
                 // Failures are only logged.
-                cmd.Run(_dynamicPaths.GetWindowsDaemon(), "--unregister-service --service-name docker");
+                new Cmd().Run(_dynamicPaths.GetWindowsDaemon(), "--unregister-service --service-name docker");
             }
             catch (Exception e)
             {
