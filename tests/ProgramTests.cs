@@ -7,10 +7,10 @@ using Xunit;
 namespace Docker.Installer.Tests
 {
     /// <summary>
-    /// Each job of the program, run through stubs/run as the README starts it; a null user is the
+    /// Each action of the program, run through stubs/run as the README starts it; a null user is the
     /// administrator.
     /// </summary>
-    public class JobTests
+    public class ProgramTests
     {
         private const string CommonApplicationData = "ProgramData/DockerDesktop";
         private const string Vm = "vms/DockerDesktopVM";
